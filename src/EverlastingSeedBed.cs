@@ -1,4 +1,5 @@
 using BepInEx;
+using BepInEx.Bootstrap;
 using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
@@ -603,6 +604,37 @@ namespace EverlastingSeedBed
         public float GetHoverOffset() => 1;
     }
 
+    /// <summary>
+    /// Shows the bed's crop on a placeholder child, "Crop", scaled with the cycle's progress and
+    /// hidden while the bed is empty. It reads the bed and changes nothing.
+    /// </summary>
+    public sealed class Visuals : MonoBehaviour
+    {
+        private BedBehaviour bed;
+        private GameObject crop;
+
+        void Awake()
+        {
+            bed = GetComponent<BedBehaviour>();
+            // No art ships with the project, so the crop is an empty object.
+            crop = new GameObject("Crop");
+            crop.transform.SetParent(transform, false);
+            crop.SetActive(false);
+            InvokeRepeating(nameof(Refresh), 1f, 1.5f);
+        }
+
+        void Refresh()
+        {
+            BedBehaviour.State s = bed ? bed.Read() : null;
+            crop.SetActive(s != null && s.Seeds > 0);
+            if (s == null || s.Seeds == 0) return;
+            // Progress is the passed fraction of the stored duration, and 1 while a harvest waits.
+            float progress = s.Pending > 0 ? 1f
+                : Mathf.Clamp((float)(1 - GrowthRules.Remaining(s.Start, BedBehaviour.Now, s.Duration) / s.Duration), 0f, 1f);
+            crop.transform.localScale = Vector3.one * progress;
+        }
+    }
+
     internal static class Access
     {
         private static readonly FieldInfo Areas = AccessTools.Field(typeof(PrivateArea), "m_allAreas");
@@ -657,8 +689,8 @@ namespace EverlastingSeedBed
     static class ChestStorage
     {
         private static readonly FieldInfo ViewField = AccessTools.Field(typeof(Container), "m_nview");
-        private static readonly MethodInfo LoadMethod = AccessTools.Method(typeof(Container), "Load");
-        private static readonly MethodInfo SaveMethod = AccessTools.Method(typeof(Container), "Save");
+        internal static readonly MethodInfo LoadMethod = AccessTools.Method(typeof(Container), "Load");
+        internal static readonly MethodInfo SaveMethod = AccessTools.Method(typeof(Container), "Save");
 
         internal static int Deposit(BedBehaviour bed, long planter, string prefab, int amount) =>
             Transfer(bed, planter, prefab, amount, false);
@@ -676,23 +708,12 @@ namespace EverlastingSeedBed
             float radius = Mathf.Clamp(Settings.Radius.Value, 0, 100);
             int remaining = amount;
             // Chests within the clamped radius are visited nearest first.
-            foreach (Container c in UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
-                .Where(c => c && (c.transform.position - bed.transform.position).sqrMagnitude <= radius * radius)
-                .OrderBy(c => (c.transform.position - bed.transform.position).sqrMagnitude).ToArray())
+            foreach (Container c in Near(bed.transform.position, radius))
             {
                 // Ownership is checked again on each pass, because it can move to another peer
                 // mid-loop.
                 if (remaining == 0 || !bed.View.IsOwner()) break;
-                // Only chests owned here and idle are touched. Group chests are always skipped,
-                // and private ones unless the planter built them.
-                if (ViewField.GetValue(c) is not ZNetView view || !view || !view.IsValid() || !view.IsOwner() ||
-                    c.IsInUse() || view.GetZDO().GetInt(ZDOVars.s_inUse, 0) != 0 ||
-                    (c.m_wagon && c.m_wagon.InUse()) ||
-                    !Access.Ward(planter, c.transform.position) ||
-                    c.m_privacy == Container.PrivacySetting.Group) continue;
-                Piece piece = c.GetComponent<Piece>();
-                if (c.m_privacy == Container.PrivacySetting.Private && (!piece || piece.GetCreator() != planter))
-                    continue;
+                if (!Usable(c, planter)) continue;
                 Inventory inv = null; int before = 0;
                 try
                 {
@@ -701,17 +722,7 @@ namespace EverlastingSeedBed
                     inv = c.GetInventory();
                     if (inv == null) continue;
                     before = Transactions.Count(inv, prefab);
-                    if (withdraw)
-                    {
-                        int limit = remaining;
-                        foreach (var item in inv.GetAllItems()
-                                     .Where(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab).ToArray())
-                        {
-                            int take = Math.Min(limit, item.m_stack);
-                            inv.RemoveItem(item, take); limit -= take;
-                            if (limit == 0) break;
-                        }
-                    }
+                    if (withdraw) Take(inv, prefab, remaining);
                     else Transactions.Add(inv, prefab, remaining);
                     SaveMethod.Invoke(c, null);
                 }
@@ -736,6 +747,109 @@ namespace EverlastingSeedBed
                 }
             }
             return amount - remaining;
+        }
+
+        /// <summary>
+        /// Chests within the radius, nearest first.
+        /// </summary>
+        internal static Container[] Near(Vector3 position, float radius) =>
+            UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None)
+                .Where(c => c && (c.transform.position - position).sqrMagnitude <= radius * radius)
+                .OrderBy(c => (c.transform.position - position).sqrMagnitude).ToArray();
+
+        internal static bool Usable(Container c, long planter)
+        {
+            // Only chests owned here and idle are touched. Group chests are always skipped,
+            // and private ones unless the planter built them.
+            if (ViewField == null || ViewField.GetValue(c) is not ZNetView view || !view || !view.IsValid() || !view.IsOwner() ||
+                c.IsInUse() || view.GetZDO().GetInt(ZDOVars.s_inUse, 0) != 0 ||
+                (c.m_wagon && c.m_wagon.InUse()) ||
+                !Access.Ward(planter, c.transform.position) ||
+                c.m_privacy == Container.PrivacySetting.Group) return false;
+            Piece piece = c.GetComponent<Piece>();
+            return c.m_privacy != Container.PrivacySetting.Private || (piece && piece.GetCreator() == planter);
+        }
+
+        internal static void Take(Inventory inv, string prefab, int limit)
+        {
+            foreach (var item in inv.GetAllItems()
+                         .Where(i => i.m_dropPrefab && i.m_dropPrefab.name == prefab).ToArray())
+            {
+                int take = Math.Min(limit, item.m_stack);
+                inv.RemoveItem(item, take); limit -= take;
+                if (limit == 0) break;
+            }
+        }
+    }
+
+    static class UpgradeStorage
+    {
+        internal sealed class Source
+        {
+            public Inventory Inventory;
+            public Container Container;
+        }
+
+        /// <summary>
+        /// The player's inventory first; for an upgrade also the usable chests around the player,
+        /// nearest first, each loaded before it is counted.
+        /// </summary>
+        internal static List<Source> Sources(Player player, bool upgrade)
+        {
+            List<Source> sources = new() { new Source { Inventory = player.GetInventory() } };
+            if (!upgrade || ChestStorage.LoadMethod == null || !FromChests(out float radius)) return sources;
+            foreach (Container c in ChestStorage.Near(player.transform.position, radius))
+            {
+                if (!ChestStorage.Usable(c, player.GetPlayerID())) continue;
+                ChestStorage.LoadMethod.Invoke(c, null);
+                if (c.GetInventory() != null) sources.Add(new Source { Inventory = c.GetInventory(), Container = c });
+            }
+            return sources;
+        }
+
+        /// <summary>
+        /// ValheimPlus's CraftFromChest settings take priority over Upgrade from chests and Upgrade
+        /// chest radius when it is loaded.
+        /// </summary>
+        private static bool FromChests(out float radius)
+        {
+            radius = Settings.UpgradeRadius.Value;
+            if (!Chainloader.PluginInfos.TryGetValue("org.bepinex.plugins.valheim_plus", out var plus))
+                return Settings.UpgradeFromChests.Value;
+            var type = plus.Instance.GetType().Assembly.GetType("ValheimPlus.Configurations.Configuration", true);
+            Traverse craft = Traverse.Create(type).Property("Current").Property("CraftFromChest");
+            radius = craft.Property("range").GetValue<float>();
+            return craft.Property("IsEnabled").GetValue<bool>();
+        }
+
+        internal static bool CanPay(List<Source> sources, List<Cost> costs) =>
+            costs.All(c => sources.Sum(s => Transactions.Count(s.Inventory, c.Item)) >= c.Amount);
+
+        /// <summary>
+        /// Takes each cost from the sources in order and appends exactly what left each source, so
+        /// a partial debit shows. A chest is saved after it is debited.
+        /// </summary>
+        internal static void Debit(List<Source> sources, List<Cost> costs, List<Cost> debited)
+        {
+            foreach (Cost cost in costs)
+            {
+                int remaining = cost.Amount;
+                foreach (Source source in sources)
+                {
+                    if (remaining == 0) break;
+                    int before = Transactions.Count(source.Inventory, cost.Item);
+                    try { ChestStorage.Take(source.Inventory, cost.Item, remaining); }
+                    finally
+                    {
+                        int taken = before - Transactions.Count(source.Inventory, cost.Item);
+                        if (taken > 0)
+                        {
+                            remaining -= taken; debited.Add(new Cost(cost.Item, taken));
+                            if (source.Container) ChestStorage.SaveMethod.Invoke(source.Container, null);
+                        }
+                    }
+                }
+            }
         }
     }
 }

@@ -78,7 +78,7 @@ namespace EverlastingSeedBed
             SynchronizationManager.OnConfigurationSynchronized -= Synchronized;
             PrefabManager.OnVanillaPrefabsAvailable -= PrefabFactory.Register;
             PrefabManager.OnPrefabsRegistered -= PrefabFactory.SceneReady;
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
         }
     }
     internal static class PrefabFactory
