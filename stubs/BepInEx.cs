@@ -117,7 +117,7 @@ namespace BepInEx.Configuration
             if (this[section, key] is ConfigEntry<T> old) return old;
             ConfigEntry<T> entry = new(this, section, key, defaultValue, configDescription);
             if (stored.TryGetValue((section, key), out string text))
-                try { entry.Load(text); } catch (FormatException) { }
+                try { entry.Load(text); } catch (Exception e) when (e is FormatException or ArgumentException) { }
             entries.Add(entry);
             Save();
             return entry;

@@ -120,6 +120,16 @@ public class JobTests : Session
         Assert.Contains("> inv\n> chests\nChest 1:\n> hover\nEverlasting SeedBed · Lv. 2\nSeeds: 0/15", output);
     }
 
+    [Theory]
+    [InlineData("true", "chest group 3")]
+    [InlineData("false", "chest 3")]
+    public void UpgradeTakesNothingFromGroupChestsOrWhenChestsAreOff(string fromChests, string chest)
+    {
+        string output = Play([.. Built, "set 02. Storage/Upgrade from chests = " + fromChests, "give Wood 10", "give Bronze 4", chest, "put Wood 10", "press U shift", "wait 1", "inv", "chests"]);
+        Assert.Contains("[Center] Not enough materials.", output);
+        Assert.EndsWith("> inv\nWood x10\nBronze x4\n> chests\nChest 1:\nWood x10\n", output);
+    }
+
     [Fact]
     public void UpgradeTakesFromChestsByValheimPlusSettingsWhenItIsLoaded()
     {
