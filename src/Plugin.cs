@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
@@ -56,7 +57,7 @@ namespace EverlastingSeedBed
             {
                 lastStatus = s;
                 if (Player.m_localPlayer && !string.IsNullOrEmpty(s) && s != "Awaiting confirmation…")
-                    ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.Center, s);
+                    Player.m_localPlayer.Message(MessageHud.MessageType.Center, s);
             }
         }
         static void Synchronized(object sender, ConfigurationSynchronizationEventArgs args)
@@ -116,7 +117,7 @@ namespace EverlastingSeedBed
                 // A malformed Build cost throws here. The catch below marks the registration as
                 // failed, and the piece is never added.
                 var cost = Settings.ParseCost(Settings.BuildCost.Value);
-                var piece = new CustomPiece(Prefab, false, new PieceConfig { Name = "Everlasting SeedBed", Description = "Grow crops and replant from nearby chests.", PieceTable = "Hammer", Category = "CollectorSeries", CraftingStation = "piece_workbench", Requirements = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(cost, c => new RequirementConfig { Item = c.Item, Amount = c.Amount, Recover = true })) });
+                var piece = new CustomPiece(Prefab, false, new PieceConfig { Name = "Everlasting SeedBed", Description = "Grow crops and replant from nearby chests.", PieceTable = "Hammer", Category = "CollectorSeries", CraftingStation = "piece_workbench", Requirements = cost.Select(c => new RequirementConfig { Item = c.Item, Amount = c.Amount, Recover = true }).ToArray() });
                 if (!PieceManager.Instance.AddPiece(piece)) throw new InvalidOperationException("Jotunn rejected new seed bed");
                 Registered = true;
                 // This handler is attached once, because Register cannot succeed twice.
@@ -137,10 +138,10 @@ namespace EverlastingSeedBed
                 var costs = Settings.ParseCost(Settings.BuildCost.Value);
                 // Every material is resolved before anything changes. An unknown item name leaves
                 // the previous requirements in place instead of a partial list.
-                if (System.Linq.Enumerable.Any(costs, c => !Catalog.Item(c.Item))) throw new InvalidOperationException("Unknown build material");
+                if (costs.Any(c => !Catalog.Item(c.Item))) throw new InvalidOperationException("Unknown build material");
                 // Replacing the prefab's requirements affects beds built afterwards. m_recover
                 // lets deconstruction refund the materials.
-                Prefab.GetComponent<Piece>().m_resources = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(costs, c => new Piece.Requirement { m_resItem = Catalog.Item(c.Item), m_amount = c.Amount, m_recover = true }));
+                Prefab.GetComponent<Piece>().m_resources = costs.Select(c => new Piece.Requirement { m_resItem = Catalog.Item(c.Item), m_amount = c.Amount, m_recover = true }).ToArray();
             }
             catch (Exception e) { Plugin.Log.LogWarning("Build recipe not changed: " + e.Message); }
         }
@@ -208,7 +209,7 @@ namespace EverlastingSeedBed
                 // OverflowException.
                 var item = parts[0].Trim(); result[item] = checked((result.TryGetValue(item, out var old) ? old : 0) + amount);
             }
-            return System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(result, p => new Cost(p.Key, p.Value)));
+            return result.Select(p => new Cost(p.Key, p.Value)).ToList();
         }
     }
 }
