@@ -32,8 +32,8 @@ internal static class Transactions
 
     internal static void Register(BedBehaviour bed)
     {
-        bed.View.Register<ZPackage>("ESB_Request_v1", (_, pkg) => Receive(bed, _, pkg));
-        bed.View.Register<ZPackage>("ESB_Ack_v1", (_, pkg) => Ack(bed, _, pkg));
+        bed.View.Register<ZPackage>("ESB_Request_v1", (sender, pkg) => Receive(bed, sender, pkg));
+        bed.View.Register<ZPackage>("ESB_Ack_v1", (sender, pkg) => Ack(bed, sender, pkg));
     }
 
     /// <summary>
@@ -67,9 +67,8 @@ internal static class Transactions
             while (low <= high) { int mid = (low + high) / 2; if (inv.CanAddItem(item, mid)) { fits = mid; low = mid + 1; } else high = mid - 1; }
             if (fits == 0) break;
             item.m_stack = fits;
-            int stack = item.m_stack;
             bool ok = inv.AddItem(item);
-            remaining -= stack;
+            remaining -= fits;
             if (!ok) break;
         }
         // Reports the net change in the total stack count, never below zero, so callers learn what
@@ -256,7 +255,7 @@ internal static class Transactions
                 if (receipt.Sequence != r.Sequence || receipt.Token != r.Token || receipt.Binding != Bind(r)) return;
                 if (receipt.Prepared && (r.Phase == "commit" || r.Phase == "abort"))
                 { r.Revision = state.Revision; receipt.Success = r.Phase == "commit" && bed.Apply(state, r, requestor); receipt.Prepared = false; bed.Save(state); }
-                Respond(sender, r.Token, receipt.Prepared ? 3 : receipt.Success != false ? 1 : 0); return;
+                Respond(sender, r.Token, receipt.Prepared ? 3 : receipt.Success ? 1 : 0); return;
             }
             // A user's next request is refused until the previous receipt is acknowledged.
             if (receipt != null && !receipt.Acknowledged) return;
@@ -266,7 +265,7 @@ internal static class Transactions
             BedBehaviour.State dry = JsonConvert.DeserializeObject<BedBehaviour.State>(JsonConvert.SerializeObject(state));
             // At most one receipt per bed may be prepared at a time, across all users.
             bool prepared = !state.Receipts.Values.Any(x => x.Prepared) && bed.Apply(dry, r, requestor);
-            // The preparation expires 30 after BedBehaviour.Now. ExpirePreparations clears it.
+            // The preparation expires 30 seconds after BedBehaviour.Now. ExpirePreparations clears it.
             state.Receipts[r.User] = new() { Sequence = r.Sequence, Token = r.Token, Binding = Bind(r), Prepared = prepared, Expires = BedBehaviour.Now + 30 };
             bed.Save(state); Respond(sender, r.Token, prepared ? 3 : 0);
         }
