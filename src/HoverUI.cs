@@ -81,8 +81,8 @@ namespace EverlastingSeedBed
                 // harvest frame, or while F is held over a bed with items ready, so one press does
                 // not trigger both actions.
                 if (!__result || name != "GP" || Settings.HarvestKey.Value != KeyCode.F) return;
-                var p = Player.m_localPlayer; var b = HoverUI.InputAllowed(p) ? HoverUI.Hovered(p) : null;
-                if ((HoverUI.reservedFrame == Time.frameCount || (b && b.Pending > 0)) && ZInput.GetKey(KeyCode.F, true)) __result = false;
+                var p = Player.m_localPlayer; var b = InputAllowed(p) ? Hovered(p) : null;
+                if ((reservedFrame == Time.frameCount || (b && b.Pending > 0)) && ZInput.GetKey(KeyCode.F, true)) __result = false;
             }
         }
     }
